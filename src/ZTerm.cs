@@ -65,8 +65,9 @@ namespace ASPCOMUtils
             StreamReader stream = new StreamReader(client.GetStream());
             bool stop_flag = false; 
             // The reader loop ends on end of stream, on a read failure, or when a handler of the
-            // message event throws; after a stop request, read failures are not reported because
-            // closing the stream makes the pending read fail.
+            // message event throws, and then stops the job as ОстановитьЗадание does; after a stop
+            // request, read failures are not reported because closing the stream makes the
+            // pending read fail.
             Task async_read = new Task(() =>{
                 while(!stop_flag)
                 {
@@ -93,12 +94,11 @@ namespace ASPCOMUtils
                         break;
                     }
                 }
+                if (!stop_flag)
+                    ОстановитьЗадание(server_code);
             });
-            
-            async_read.Start();
-            // Stop is created unstarted and only runs when ОстановитьЗадание starts it; a second
-            // start of the same task throws, but this task removes its own key, so a later call
-            // for that code reports WRONG CODE instead.
+            // Stop is created unstarted and only runs when ОстановитьЗадание starts it once; a
+            // later call for that code reports WRONG CODE instead.
             Task stop = new Task(() =>
             {
                 try
@@ -108,7 +108,8 @@ namespace ASPCOMUtils
                     stop_flag = true;
                     stream.Close();
                     client.Close();
-                    states.Remove(server_code);
+                    lock (states)
+                        states.Remove(server_code);
                     this.ОбработатьСостояние?.Invoke("CLOSED", server_code);
                 }
                 catch (Exception e)
@@ -116,21 +117,26 @@ namespace ASPCOMUtils
                     this.ОбработатьСостояние?.Invoke("CLOSE ERROR:" + e.ToString(), server_code);
                 }
             });
-            states.Add(server_code, stop);
+            lock (states)
+                states.Add(server_code, stop);
+            async_read.Start();
             this.ОбработатьСостояние?.Invoke("CONNECTED", server_code);
             return true;
         }
 
         public void ОстановитьЗадание(string server_code = "")
         {
-            if (states.ContainsKey(server_code))
+            lock (states)
             {
-                states[server_code].Start();
-            }
-            else
-            {
-                // Lists every live code so the host can see which names are valid.
-                this.ОбработатьСостояние?.Invoke("WRONG CODE: " + String.Join(", ", states.Keys), server_code);
+                if (states.TryGetValue(server_code, out Task stop) && stop.Status == TaskStatus.Created)
+                {
+                    stop.Start();
+                }
+                else
+                {
+                    // Lists every live code so the host can see which names are valid.
+                    this.ОбработатьСостояние?.Invoke("WRONG CODE: " + String.Join(", ", states.Keys), server_code);
+                }
             }
         }
     }

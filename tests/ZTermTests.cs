@@ -48,6 +48,15 @@ namespace ASPCOMUtils.Tests
         }
 
         [Fact]
+        public void ConnectionClosedByTheTerminalFreesItsCode()
+        {
+            Assert.True(term.ПодключитьсяДляСбораДанных("127.0.0.1", port, "T1"));
+            listener.AcceptTcpClient().Close();
+            Assert.Equal(("CLOSED", "T1"), events.State("CLOSED"));
+            Assert.True(term.ПодключитьсяДляСбораДанных("127.0.0.1", port, "T1"));
+        }
+
+        [Fact]
         public void RefusesDuplicateUnreachableAndUnknownCodes()
         {
             Assert.True(term.ПодключитьсяДляСбораДанных("127.0.0.1", port, "A"));
