@@ -75,15 +75,18 @@ namespace ASPCOMUtils
                 var hex_data = BitConverter.ToString(Encoding.ASCII.GetBytes(data)).Replace("-", "");
                 this.ПринятьСообщение?.Invoke(hex_data, com_port);
             };
-            // A line error reports the event args text and drops the port from the table without
-            // closing it.
+            // A line error reports its type (Frame, Overrun, ...), closes the port and drops it
+            // from the table.
             port.ErrorReceived += (sender, e) =>
             {
-                this.ОбработатьСостояние?.Invoke(e.ToString(), com_port);                
-                states.Remove(com_port);
+                this.ОбработатьСостояние?.Invoke(e.EventType.ToString(), com_port);                
+                port.Close();
+                lock (states)
+                    states.Remove(com_port);
 
             };
-            states.Add(com_port, port);
+            lock (states)
+                states.Add(com_port, port);
             this.ОбработатьСостояние?.Invoke("CONNECTED", com_port);
             return true;
         }
@@ -109,12 +112,15 @@ namespace ASPCOMUtils
 
         public void ОстановитьЗадание(string com_port)
         {
-            if(states.ContainsKey(com_port))
-            { 
-                // The port closes before its key is removed; unknown names are ignored silently.
-                states[com_port].Close();
-                states.Remove(com_port);
-                this.ОбработатьСостояние?.Invoke("CLOSED", com_port);
+            lock (states)
+            {
+                if(states.ContainsKey(com_port))
+                { 
+                    // The port closes before its key is removed; unknown names are ignored silently.
+                    states[com_port].Close();
+                    states.Remove(com_port);
+                    this.ОбработатьСостояние?.Invoke("CLOSED", com_port);
+                }
             }
         }
     }
